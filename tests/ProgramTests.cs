@@ -26,7 +26,10 @@ namespace Cn.Valbevex.QrClient.Win.Tests
         private static T WaitFor<T>(Func<T> find) where T : class
         {
             for (int i = 0; i < 300; i++, Thread.Sleep(50))
-                if (find() != null) return find();
+            {
+                T found = find();
+                if (found != null) return found;
+            }
             throw new TimeoutException();
         }
 
