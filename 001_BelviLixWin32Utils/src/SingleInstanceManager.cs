@@ -42,9 +42,10 @@ namespace BelviLix.Win32.Utils
         {
             // The cast throws if the thrown object is not an Exception.
             Exception ex = (Exception)e.ExceptionObject;
-            MessageBox.Show(_instanceForm, String.Format("发生异常: {0} \n详细内容:\n{1}",
+            // The event can come on any thread: the dialog is shown on the form's own thread.
+            _instanceForm.Invoke(new Action(() => MessageBox.Show(_instanceForm, String.Format("发生异常: {0} \n详细内容:\n{1}",
                                                     ex.Message, ex.StackTrace), "应用程序域发生异常",
-                            MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            MessageBoxButtons.OK, MessageBoxIcon.Error)));
             if (_logger.IsErrorEnabled)
                 _logger.Error(string.Format("未捕获应用程序域异常:{0}", ex.Message), ex);
         }
