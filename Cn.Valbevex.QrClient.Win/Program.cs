@@ -17,8 +17,7 @@ namespace Cn.Valbevex.QrClient.Win
         private static void Main(string[] args)
         {
             log4net.Config.XmlConfigurator.Configure();
-            int argsLen = args.Length;
-            if (argsLen == 1)
+            if (args.Length == 1)
             {
                 System.Diagnostics.Process p = null;
                 try
@@ -33,11 +32,11 @@ namespace Cn.Valbevex.QrClient.Win
                     string param = string.Format("/x \"{0}\" /qf", installGuid);
                     // The installer runs as its own process and is not waited on, so this program
                     // returns as soon as it has started.
-                    p = System.Diagnostics.Process.Start(msiexec, @param);
+                    p = System.Diagnostics.Process.Start(msiexec, param);
                 }
-                catch (System.Exception oe)
+                catch (System.Exception ex)
                 {
-                    System.Windows.Forms.MessageBox.Show(string.Format("{0}\n详细内容:\n{1}", oe.Message, oe.StackTrace)
+                    System.Windows.Forms.MessageBox.Show(string.Format("{0}\n详细内容:\n{1}", ex.Message, ex.StackTrace)
                         , "卸载程序发生错误");
                 }
                 finally
